@@ -6,9 +6,6 @@ using System.Windows.Forms;
 
 namespace ManualMosaicRetake
 {
-    public enum DrawMode    { Mosaic, Mole, MoleRemove, CoverWhite, CoverBlack, BandWhite, BandBlack, Blur }
-    public enum SelectMode  { Rect, Free, Brush }
-
     public class ImageCanvas : Control
     {
         Bitmap? _original;   // 保存済み状態（「やり直し開始」の基点）

@@ -506,7 +506,7 @@ namespace ManualMosaicRetake
             int by1 = Math.Min(bmp.Height, (int)(center.Y + brushRadius) + 1);
             if (bx1 <= bx0 || by1 <= by0) return;
 
-            // The locked area is padded by blurRadius on each side so blurred pixels near the
+            // The copied area is padded by blurRadius on each side so blurred pixels near the
             // brush edge draw on real neighbors rather than the clipped boundary.
             int pad = blurRadius;
             int px0 = Math.Max(0, bx0 - pad), py0 = Math.Max(0, by0 - pad);
@@ -514,12 +514,12 @@ namespace ManualMosaicRetake
             int pw = px1 - px0, ph = py1 - py0;
 
             // ロック
-            var bdSrc = bmp.LockBits(new Rectangle(px0, py0, pw, ph),
+            var bdSrc = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
                 ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
-            int strideB = bdSrc.Stride;
+            int strideB = pw * 4;
             int size1 = strideB * ph;
             var buf = new byte[size1];
-            System.Runtime.InteropServices.Marshal.Copy(bdSrc.Scan0, buf, 0, size1);
+            CopyRows(bdSrc, buf, px0, py0, pw, ph, false);
             bmp.UnlockBits(bdSrc);
 
             // 3パスBoxBlur（≈ガウシアン）
@@ -536,10 +536,10 @@ namespace ManualMosaicRetake
             float r2 = brushRadius * brushRadius;
             // The bitmap is locked a second time to read back pixels, so only those inside the
             // circle are replaced with blurred ones and the padding keeps its original values.
-            var bdDst = bmp.LockBits(new Rectangle(px0, py0, pw, ph),
+            var bdDst = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
                 ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
             var src2 = new byte[size1];
-            System.Runtime.InteropServices.Marshal.Copy(bdDst.Scan0, src2, 0, size1);
+            CopyRows(bdDst, src2, px0, py0, pw, ph, false);
 
             for (int row = 0; row < ph; row++)
             {
@@ -555,8 +555,20 @@ namespace ManualMosaicRetake
                     src2[idx+3] = buf[idx+3];
                 }
             }
-            System.Runtime.InteropServices.Marshal.Copy(src2, 0, bdDst.Scan0, size1);
+            CopyRows(bdDst, src2, px0, py0, pw, ph, true);
             bmp.UnlockBits(bdDst);
+        }
+
+        // 全体をロックした bd と幅 pw の詰めたバッファの間で、(px0, py0) からの矩形を行ごとに写す。
+        // 部分矩形の LockBits は libgdiplus (Mono) で画像の左上へ書き戻されるため、全体をロックする。
+        private static void CopyRows(BitmapData bd, byte[] buf, int px0, int py0, int pw, int ph, bool toBitmap)
+        {
+            for (int row = 0; row < ph; row++)
+            {
+                var p = IntPtr.Add(bd.Scan0, (py0 + row) * bd.Stride + px0 * 4);
+                if (toBitmap) System.Runtime.InteropServices.Marshal.Copy(buf, row * pw * 4, p, pw * 4);
+                else System.Runtime.InteropServices.Marshal.Copy(p, buf, row * pw * 4, pw * 4);
+            }
         }
 
         // BoxBlur 水平パス（1次元）

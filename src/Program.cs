@@ -46,6 +46,9 @@ namespace ManualMosaicRetake
     /// </summary>
     internal static class Program
     {
+        // 対応する画像の拡張子（起動時の引数とフォルダ一覧で共通）
+        internal static readonly string[] ImageExts = { ".jpg", ".jpeg", ".png", ".bmp", ".gif", ".tiff", ".tif", ".webp" };
+
         // SetProcessDpiAwareness は最初に呼ばれなければならない
         [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
         private static extern bool SetProcessDPIAware();
@@ -81,10 +84,9 @@ namespace ManualMosaicRetake
             {
                 // The extension is lower-cased so that names like ".JPG" still match the list.
                 string ext = Path.GetExtension(args[0]).ToLower();
-                string[] okExts = { ".jpg", ".jpeg", ".png", ".bmp", ".gif", ".tiff", ".tif", ".webp" };
                 // A missing file or an unsupported extension leaves initialFile null, and the main
                 // form opens with no image.
-                if (Array.IndexOf(okExts, ext) >= 0)
+                if (Array.IndexOf(ImageExts, ext) >= 0)
                 {
                     initialFile = args[0];
                 }
