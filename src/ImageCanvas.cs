@@ -117,7 +117,9 @@ namespace ManualMosaicRetake
                     {
                         _original = new Bitmap(src.Width, src.Height,
                                                System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                        _original.SetResolution(src.HorizontalResolution, src.VerticalResolution);
+                        // 解像度の無い JPEG は libgdiplus (Mono) で 0 dpi になり SetResolution が例外を出すので、その時は既定の 96 dpi のまま
+                        if (src.HorizontalResolution > 0 && src.VerticalResolution > 0)
+                            _original.SetResolution(src.HorizontalResolution, src.VerticalResolution);
                         using (var g = Graphics.FromImage(_original))
                             g.DrawImage(src, 0, 0, src.Width, src.Height);
                     }
@@ -177,7 +179,8 @@ namespace ManualMosaicRetake
                     {
                         _originalFromFolder = new Bitmap(src.Width, src.Height,
                             System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                        _originalFromFolder.SetResolution(src.HorizontalResolution, src.VerticalResolution);
+                        if (src.HorizontalResolution > 0 && src.VerticalResolution > 0)
+                            _originalFromFolder.SetResolution(src.HorizontalResolution, src.VerticalResolution);
                         using (var g = Graphics.FromImage(_originalFromFolder))
                             g.DrawImage(src, 0, 0);
                     }

@@ -13,7 +13,7 @@ namespace ManualMosaicRetake.Tests
         [Fact]
         public void StartWithImageListsFolderAndOpensIt()
         {
-            Noise("a.png", 40, 30);
+            Noise("a.jpg", 40, 30);   // libgdiplus の JPEG は解像度 0 で読まれる
             var b = Solid("B.PNG", Color.Red, 50, 20);
             Solid("c.webp", Color.Blue, 60, 10);
             File.WriteAllText(Path.Combine(Dir, "notes.txt"), "x");
@@ -21,7 +21,7 @@ namespace ManualMosaicRetake.Tests
             using (var form = Open(b))
             {
                 var list = Find<ListBox>(form);
-                Assert.Equal(new[] { "a.png", "B.PNG", "c.webp" }, list.Items.Cast<string>());
+                Assert.Equal(new[] { "a.jpg", "B.PNG", "c.webp" }, list.Items.Cast<string>());
                 Assert.Equal(1, list.SelectedIndex);
                 Assert.Equal(50, Canvas(form).GetCurrentBitmap().Width);
                 Assert.Contains("B.PNG", form.Text);
@@ -32,6 +32,8 @@ namespace ManualMosaicRetake.Tests
                 Assert.Equal(2, list.SelectedIndex);
                 Click(form, "◀ 前へ");
                 Assert.Equal(50, Canvas(form).GetCurrentBitmap().Width);
+                Answer(() => Click(form, "◀ 前へ"), dlg => dlg.Close());   // 読めなければ出るメッセージで止まらないように
+                Assert.Equal(40, Canvas(form).GetCurrentBitmap()?.Width);
             }
         }
 

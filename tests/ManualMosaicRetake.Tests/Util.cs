@@ -66,7 +66,7 @@ namespace ManualMosaicRetake.Tests
             var path = Path.Combine(Dir, name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             if (path.EndsWith(".webp")) new WebP().Save(bmp, path, 100);
-            else bmp.Save(path, ImageFormat.Png);
+            else bmp.Save(path, path.EndsWith(".jpg") ? ImageFormat.Jpeg : ImageFormat.Png);
             return path;
         }
 
