@@ -132,7 +132,6 @@ namespace ManualMosaicRetake
                 dlg.Description = "画像フォルダを選択してください";
                 dlg.SelectedPath = _folder ?? (Directory.Exists(AppSettings.WorkFolder) ? AppSettings.WorkFolder : "");
                 if (dlg.ShowDialog(this) != DialogResult.OK || !ConfirmDiscard()) return;
-                _modified = false;
                 OpenFolder(dlg.SelectedPath, null);
             }
         }
