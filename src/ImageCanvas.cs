@@ -84,11 +84,11 @@ namespace ManualMosaicRetake
         // ===== 画像読み込み =====
         public void LoadImage(string path)
         {
-            // Old state is released before loading. If the load throws, _original and _current
-            // still refer to disposed bitmaps.
+            // Old state is released before loading, and the fields are cleared so a load that
+            // throws leaves no image rather than disposed bitmaps.
             ClearUndo();
-            _original?.Dispose();
-            _current?.Dispose();
+            _original?.Dispose(); _original = null;
+            _current?.Dispose();  _current  = null;
 
             // WebP は WIC (System.Drawing.Image) が非対応のため独自デコードを使用
             // PNG/JPG は解像度情報を保持
@@ -270,10 +270,12 @@ namespace ManualMosaicRetake
             if (_undoStack.Count > UndoMax)
             {
                 // The list holds the stack in enumeration order, top first, so its last element is
-                // the one that gets dropped.
+                // the one that gets dropped. The Stack constructor pushes in list order, so the list
+                // is reversed first to keep the newest snapshot on top.
                 var list = new List<Bitmap>(_undoStack);
                 list[list.Count - 1].Dispose();
                 list.RemoveAt(list.Count - 1);
+                list.Reverse();
                 _undoStack = new Stack<Bitmap>(list);
             }
             UndoStateChanged?.Invoke(this, EventArgs.Empty);

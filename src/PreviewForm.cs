@@ -156,10 +156,8 @@ namespace ManualMosaicRetake
             {
                 if (!File.Exists(path)) return null;
                 // The file bytes are copied into memory so the file is not locked by the Image.
-                // The stream is then disposed while the Image still exists, which GDI+ may need
-                // for some formats.
-                using (var ms = new MemoryStream(File.ReadAllBytes(path)))
-                    return Image.FromStream(ms);
+                // The stream is left open for the Image's lifetime, since GDI+ may read it later.
+                return Image.FromStream(new MemoryStream(File.ReadAllBytes(path)));
             }
             catch { return null; }
         }
@@ -574,6 +572,7 @@ namespace ManualMosaicRetake
         // BoxBlur 水平パス（1次元）
         private static void BoxBlurH(byte[] buf, int w, int h, int stride, int r)
         {
+            var src = (byte[])buf.Clone();
             for (int row = 0; row < h; row++)
             {
                 for (int ch = 0; ch < 4; ch++)
@@ -581,19 +580,18 @@ namespace ManualMosaicRetake
                     int off = row * stride;
                     // スライディングウィンドウ
                     int sum = 0, cnt = r + 1;
-                    for (int k = 0; k <= r && k < w; k++) sum += buf[off + k * 4 + ch];
+                    for (int k = 0; k <= r && k < w; k++) sum += src[off + k * 4 + ch];
                     for (int x = 0; x < w; x++)
                     {
-                        // The value is written in place before later pixels read it. This is safe
-                        // because the sums already hold the unblurred values; samples are added
-                        // before the write reaches them.
+                        // The value is written in place, so the sums read the unblurred copy src:
+                        // the sample that leaves the window has already been overwritten in buf.
                         buf[off + x * 4 + ch] = (byte)(sum / cnt);
                         int nx = x + r + 1;
                         // A new sample is added only while it lies inside the row, so cnt never
                         // counts out-of-range pixels.
-                        if (nx < w) { sum += buf[off + nx * 4 + ch]; cnt++; }
+                        if (nx < w) { sum += src[off + nx * 4 + ch]; cnt++; }
                         int px2 = x - r;
-                        if (px2 >= 0) { sum -= buf[off + px2 * 4 + ch]; cnt--; }
+                        if (px2 >= 0) { sum -= src[off + px2 * 4 + ch]; cnt--; }
                     }
                 }
             }
@@ -602,6 +600,7 @@ namespace ManualMosaicRetake
         // BoxBlur 垂直パス（1次元）
         private static void BoxBlurV(byte[] buf, int w, int h, int stride, int r)
         {
+            var src = (byte[])buf.Clone();
             for (int col = 0; col < w; col++)
             {
                 for (int ch = 0; ch < 4; ch++)
@@ -609,14 +608,14 @@ namespace ManualMosaicRetake
                     // Same sliding window as the horizontal pass, stepping by stride between rows.
                     int sum = 0, cnt = r + 1;
                     int baseIdx = col * 4 + ch;
-                    for (int k = 0; k <= r && k < h; k++) sum += buf[k * stride + baseIdx];
+                    for (int k = 0; k <= r && k < h; k++) sum += src[k * stride + baseIdx];
                     for (int y = 0; y < h; y++)
                     {
                         buf[y * stride + baseIdx] = (byte)(sum / cnt);
                         int ny = y + r + 1;
-                        if (ny < h) { sum += buf[ny * stride + baseIdx]; cnt++; }
+                        if (ny < h) { sum += src[ny * stride + baseIdx]; cnt++; }
                         int py2 = y - r;
-                        if (py2 >= 0) { sum -= buf[py2 * stride + baseIdx]; cnt--; }
+                        if (py2 >= 0) { sum -= src[py2 * stride + baseIdx]; cnt--; }
                     }
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using ManualMosaicRetake;
 using Xunit;
@@ -70,6 +71,19 @@ namespace ManualMosaicRetake.Tests
                 Drag(c, new PointF(20, 45), new PointF(100, 45));
                 AssertSmoother(orig, c, new Rectangle(30, 42, 60, 6));
                 AssertUnchangedOutside(orig, c, new Rectangle(0, 33, 120, 24));
+            }
+
+            // 黒白の境目をまたぐブラシ：左から右へ明るくなる一方（端数の揺れ2段まで）
+            using (var form = Open(Solid("w.png", Color.White)))
+            {
+                var c = Canvas(form);
+                Mode(form, "黒塗り潰し");
+                Drag(c, new PointF(0, 0), new PointF(60, 90));
+                Mode(form, "ぼかし");
+                Mode(form, "ブラシ");
+                Num(form, "ぼかしブラシ").Value = 20;
+                Drag(c, new PointF(20, 45), new PointF(100, 45));
+                Assert.All(Enumerable.Range(1, 119), x => Assert.True(Px(c, x, 45).R + 2 >= Px(c, x - 1, 45).R, $"x={x}"));
             }
         }
 
@@ -176,6 +190,13 @@ namespace ManualMosaicRetake.Tests
                 Mouse(c, "OnMouseUp", MouseButtons.Left, new PointF(50, 50));
                 Assert.False(c.CanUndo);
                 Assert.Equal(orig.GetPixel(20, 20), Px(c, 20, 20));
+
+                // 履歴が上限の20手を超えても、元に戻すのは直前の1手だけ
+                Mode(form, "●");
+                for (int i = 0; i < 21; i++) Drag(c, new PointF(5 + i * 5, 85));
+                Click(form, "元に戻す");
+                Assert.Equal(orig.GetPixel(105, 85), Px(c, 105, 85));
+                Assert.Equal(Color.FromArgb(26, 26, 26).ToArgb(), Px(c, 100, 85).ToArgb());
 
                 Answer(() => Click(form, "読み込み取消"), Press("Yes"));   // 編集が残っているので確認が出る
                 Assert.False(c.HasImage);

@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -54,6 +55,11 @@ namespace ManualMosaicRetake.Tests
             File.WriteAllText(Path.Combine(Dir, "b.png"), "not an image");
             using (var form = Open(ok))
             {
+                // 読めない画像を直接読み込んでも、破棄した前の画像は残らない
+                var c = Canvas(form);
+                Assert.ThrowsAny<Exception>(() => c.LoadImage(Path.Combine(Dir, "b.png")));
+                Assert.False(c.HasImage);
+
                 string message = null;
                 Answer(() => Click(form, "次へ ▶"), dlg => { message = Find<Label>(dlg)?.Text ?? dlg.Text; dlg.Close(); });
                 Assert.NotNull(message);
