@@ -138,10 +138,8 @@ namespace ManualMosaicRetake
         {
             _pbExisting.Image = LoadSafe(_existingPath);
             _pbNew.Image = LoadSafe(_newPath);
-            var name1 = Path.GetFileName(_existingPath);
-            var name2 = Path.GetFileName(_newPath);
-            _lblExisting.Text = $"既存（_failed 内）：{name1}";
-            _lblNew.Text      = $"新規（コピー元）：{name2}";
+            _lblExisting.Text = $"既存（_failed 内）：{Path.GetFileName(_existingPath)}";
+            _lblNew.Text      = $"新規（コピー元）：{Path.GetFileName(_newPath)}";
         }
 
         private static Image LoadSafe(string path)

@@ -346,8 +346,8 @@ namespace ManualMosaicRetake
             var bdSrc = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
                 ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
             int strideB = pw * 4;
-            int size1 = strideB * ph;
-            var buf = new byte[size1];
+            int size = strideB * ph;
+            var buf = new byte[size];
             CopyRows(bdSrc, buf, px0, py0, pw, ph, false);
             bmp.UnlockBits(bdSrc);
 
@@ -367,8 +367,8 @@ namespace ManualMosaicRetake
             // circle are replaced with blurred ones and the padding keeps its original values.
             var bdDst = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
                 ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
-            var src2 = new byte[size1];
-            CopyRows(bdDst, src2, px0, py0, pw, ph, false);
+            var merged = new byte[size];
+            CopyRows(bdDst, merged, px0, py0, pw, ph, false);
 
             for (int row = 0; row < ph; row++)
             {
@@ -378,13 +378,13 @@ namespace ManualMosaicRetake
                     float dx = px0 + col - center.X, dy = py0 + row - center.Y;
                     if (dx * dx + dy * dy > r2) continue;
                     int idx = row * strideB + col * 4;
-                    src2[idx]   = buf[idx];
-                    src2[idx+1] = buf[idx+1];
-                    src2[idx+2] = buf[idx+2];
-                    src2[idx+3] = buf[idx+3];
+                    merged[idx]   = buf[idx];
+                    merged[idx+1] = buf[idx+1];
+                    merged[idx+2] = buf[idx+2];
+                    merged[idx+3] = buf[idx+3];
                 }
             }
-            CopyRows(bdDst, src2, px0, py0, pw, ph, true);
+            CopyRows(bdDst, merged, px0, py0, pw, ph, true);
             bmp.UnlockBits(bdDst);
         }
 
@@ -421,8 +421,8 @@ namespace ManualMosaicRetake
                         // A new sample is added only while it lies inside the row, so cnt never
                         // counts out-of-range pixels.
                         if (nx < w) { sum += src[off + nx * 4 + ch]; cnt++; }
-                        int px2 = x - r;
-                        if (px2 >= 0) { sum -= src[off + px2 * 4 + ch]; cnt--; }
+                        int px = x - r;
+                        if (px >= 0) { sum -= src[off + px * 4 + ch]; cnt--; }
                     }
                 }
             }
@@ -445,8 +445,8 @@ namespace ManualMosaicRetake
                         buf[y * stride + baseIdx] = (byte)(sum / cnt);
                         int ny = y + r + 1;
                         if (ny < h) { sum += src[ny * stride + baseIdx]; cnt++; }
-                        int py2 = y - r;
-                        if (py2 >= 0) { sum -= src[py2 * stride + baseIdx]; cnt--; }
+                        int py = y - r;
+                        if (py >= 0) { sum -= src[py * stride + baseIdx]; cnt--; }
                     }
                 }
             }
@@ -583,7 +583,7 @@ namespace ManualMosaicRetake
         /// </summary>
         private static Color GetAverageColor(Bitmap src, int x, int y, int w, int h)
         {
-            using (var tmp = new Bitmap(1, 1, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+            using (var tmp = new Bitmap(1, 1, PixelFormat.Format32bppArgb))
             using (var g = Graphics.FromImage(tmp))
             {
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;

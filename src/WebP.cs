@@ -123,8 +123,7 @@ public sealed class WebP : IDisposable {
   }
 
   public void Save(Bitmap bmp, string path, int quality = 80) {
-    byte[] b = EncodeLossy(bmp, quality);
-    File.WriteAllBytes(path, b);
+    File.WriteAllBytes(path, EncodeLossy(bmp, quality));
   }
 
   public void Dispose() { }
