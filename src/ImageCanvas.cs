@@ -9,7 +9,7 @@ namespace ManualMosaicRetake
     public class ImageCanvas : Control
     {
         Bitmap? _original;   // 保存済み状態（「やり直し開始」の基点）
-        Bitmap? _current;    // 現在の编辑状態
+        Bitmap? _current;    // 現在の編集状態
         Stack<Bitmap> _undoStack = new Stack<Bitmap>();
         const int UndoMax = 20;
 
@@ -356,7 +356,7 @@ namespace ManualMosaicRetake
 
             // HighQualityBicubic: 縮小時のジャギーを抑える
             e.Graphics.InterpolationMode =
-                System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                InterpolationMode.HighQualityBicubic;
 
             // _originalFromFolder が有効で原画表示中ならそれを表示
             var displayImage = (_showingOriginal && _originalFromFolder != null) ? _originalFromFolder : _current;
@@ -385,7 +385,7 @@ namespace ManualMosaicRetake
                     // width ApplyBlackBand will use at the current zoom.
                     float scale = GetImageRect().Width / _current!.Width;
                     float w = BlackBandWidth * scale;
-                    using (var pen = new Pen(dm == DrawMode.BandWhite ? Color.FromArgb(180, 255, 255, 255) : Color.FromArgb(180, 0, 0, 0), w) { StartCap = System.Drawing.Drawing2D.LineCap.Flat, EndCap = System.Drawing.Drawing2D.LineCap.Flat })
+                    using (var pen = new Pen(dm == DrawMode.BandWhite ? Color.FromArgb(180, 255, 255, 255) : Color.FromArgb(180, 0, 0, 0), w) { StartCap = LineCap.Flat, EndCap = LineCap.Flat })
                         e.Graphics.DrawLine(pen, start, end);
                 }
             }
@@ -680,7 +680,7 @@ namespace ManualMosaicRetake
                 return;
             }
 
-            // Blurブラシ：Undoプッシュ、順線開始
+            // Blurブラシ：Undoプッシュしてから描画開始
             if (DrawMode == DrawMode.Blur && SelectMode == SelectMode.Brush)
             {
                 PushUndo();

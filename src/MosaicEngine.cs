@@ -196,7 +196,7 @@ namespace ManualMosaicRetake
         }
 
         /// <summary>
-        /// ほくろ消し。保存色（26,26,26）の円ブラシで塗る。
+        /// ●（ほくろ）：固定色（26,26,26）の円ブラシで塗る。
         /// </summary>
         public static void ApplyMole(Bitmap bmp, PointF center, float radius)
         {
