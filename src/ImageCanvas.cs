@@ -20,7 +20,7 @@ namespace ManualMosaicRetake
         public float BrushSize       { get; set; } = 6f;
         public float MosaicBrushSize { get; set; } = 40f;
         public float BlurBrushSize   { get; set; } = 40f;
-        public float BlackBandWidth  { get; set; } = 20f;
+        public float BandWidth       { get; set; } = 20f;
         public int   BlurStrength    { get; set; } = 10;
 
         // ===== ズーム・パン =====
@@ -382,9 +382,9 @@ namespace ManualMosaicRetake
                     var start = ToCtrlPos(_bandStart);
                     var end   = ToCtrlPos(_bandEnd);
                     // Converts image pixels to control pixels so the preview band matches the
-                    // width ApplyBlackBand will use at the current zoom.
+                    // width ApplyBand will use at the current zoom.
                     float scale = GetImageRect().Width / _current!.Width;
-                    float w = BlackBandWidth * scale;
+                    float w = BandWidth * scale;
                     using (var pen = new Pen(dm == DrawMode.BandWhite ? Color.FromArgb(180, 255, 255, 255) : Color.FromArgb(180, 0, 0, 0), w) { StartCap = LineCap.Flat, EndCap = LineCap.Flat })
                         e.Graphics.DrawLine(pen, start, end);
                 }
@@ -1081,7 +1081,7 @@ namespace ManualMosaicRetake
                 {
                     PushUndo();
                     var color = dm == DrawMode.BandWhite ? Color.White : Color.Black;
-                    MosaicEngine.ApplyBlackBand(_current!, _bandStart, _bandEnd, BlackBandWidth, color);
+                    MosaicEngine.ApplyBand(_current!, _bandStart, _bandEnd, BandWidth, color);
                     Invalidate();
                     ImageModified?.Invoke(this, EventArgs.Empty);
                 }

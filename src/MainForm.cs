@@ -358,7 +358,7 @@ namespace ManualMosaicRetake
                 Lbl("ブラシ"), Num(1, 500, (decimal)_canvas.BrushSize, v => _canvas.BrushSize = (float)v),
                 Lbl("モザイクブラシ"), Num(2, 1000, (decimal)_canvas.MosaicBrushSize, v => _canvas.MosaicBrushSize = (float)v),
                 Lbl("ぼかしブラシ"), Num(2, 1000, (decimal)_canvas.BlurBrushSize, v => _canvas.BlurBrushSize = (float)v),
-                Lbl("帯幅"), Num(1, 1000, (decimal)_canvas.BlackBandWidth, v => _canvas.BlackBandWidth = (float)v),
+                Lbl("帯幅"), Num(1, 1000, (decimal)_canvas.BandWidth, v => _canvas.BandWidth = (float)v),
                 Lbl("ぼかし強度"), Num(1, 100, _canvas.BlurStrength, v => _canvas.BlurStrength = (int)v),
             });
 

@@ -218,9 +218,9 @@ namespace ManualMosaicRetake
         }
 
         /// <summary>
-        /// BlackBand：Graphics.DrawLineで端の平らな帯を描画する
+        /// 白帯／黒帯：Graphics.DrawLineで端の平らな帯を描画する
         /// </summary>
-        public static void ApplyBlackBand(Bitmap bmp, PointF start, PointF end, float width, Color color)
+        public static void ApplyBand(Bitmap bmp, PointF start, PointF end, float width, Color color)
         {
             using (var g = Graphics.FromImage(bmp))
             {
